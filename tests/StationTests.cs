@@ -39,13 +39,14 @@ public class StationTests : IDisposable
         return process;
     }
 
-    Process Station(string answers)
+    static Process Type(Process process, string keys)
     {
-        var station = Run("mono", Exe, work);
-        station.StandardInput.Write(answers);
-        station.StandardInput.Flush();
-        return station;
+        process.StandardInput.Write(keys);
+        process.StandardInput.Flush();
+        return process;
     }
+
+    Process Station(string answers) => Type(Run("mono", Exe, work), answers);
 
     // the upload stand-in, serving http://127.0.0.1:<port>/upload from <work>/server
     int Server()
@@ -152,17 +153,13 @@ public class StationTests : IDisposable
     public void QOnTheTerminalClosesTheDeviceAndTerminatesTheSdk()
     {
         Directory.CreateDirectory(Path.Combine(work, "scanner"));
-        var terminal = Run("script", $"-qec \"mono {Exe}\" /dev/null", work);
-        terminal.StandardInput.Write("7705\nhttp://127.0.0.1:1/upload\n");
-        terminal.StandardInput.Flush();
+        var terminal = Type(Run("script", $"-qec \"mono {Exe}\" /dev/null", work), "7705\nhttp://127.0.0.1:1/upload\n");
         WaitFor("Waiting for finger...");
-        terminal.StandardInput.Write("q");
-        terminal.StandardInput.Flush();
+        Type(terminal, "q");
         WaitFor("Quitting by user request.");
         WaitFor("Device closed.");
         WaitFor("SDK terminated.");
-        terminal.StandardInput.Write("\n");
-        terminal.StandardInput.Flush();
+        Type(terminal, "\n");
         Assert.True(terminal.WaitForExit(10000));
         Assert.Equal(0, terminal.ExitCode);
     }
