@@ -209,7 +209,8 @@ namespace FingerprintConsole
                 bmp.Palette = palette;
 
                 BitmapData bmpData = bmp.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format8bppIndexed);
-                System.Runtime.InteropServices.Marshal.Copy(buffer, 0, bmpData.Scan0, buffer.Length);
+                for (int y = 0; y < height; y++)
+                    System.Runtime.InteropServices.Marshal.Copy(buffer, y * width, bmpData.Scan0 + y * bmpData.Stride, width);
                 bmp.UnlockBits(bmpData);
 
                 bmp.Save(filePath, ImageFormat.Png);
