@@ -5,7 +5,7 @@ using IO = System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using fpcore = libzkfpcsharp;
+using libzkfpcsharp;
 using Newtonsoft.Json;
 
 namespace FingerprintConsole
@@ -38,8 +38,8 @@ namespace FingerprintConsole
 
             Console.WriteLine("Initializing fingerprint scanner...");
 
-            int ret = fpcore.zkfp2.Init();
-            if (ret != fpcore.zkfperrdef.ZKFP_ERR_OK)
+            int ret = zkfp2.Init();
+            if (ret != zkfperrdef.ZKFP_ERR_OK)
             {
                 Console.WriteLine("❌ Failed to initialize fingerprint SDK, ret=" + ret);
                 Console.WriteLine("Press Enter to exit...");
@@ -53,7 +53,7 @@ namespace FingerprintConsole
             {
                 while (true)
                 {
-                    int count = fpcore.zkfp2.GetDeviceCount();
+                    int count = zkfp2.GetDeviceCount();
                     Console.WriteLine($"[DEBUG] Devices found: {count}");
 
                     if (count < 1)
@@ -63,7 +63,7 @@ namespace FingerprintConsole
                         continue;
                     }
 
-                    mDevHandle = fpcore.zkfp2.OpenDevice(0);
+                    mDevHandle = zkfp2.OpenDevice(0);
                     if (mDevHandle != IntPtr.Zero)
                     {
                         Console.WriteLine("✅ Fingerprint device connected successfully!");
@@ -83,11 +83,11 @@ namespace FingerprintConsole
 
                 byte[] paramValue = new byte[4];
                 int size = 4;
-                if (fpcore.zkfp2.GetParameters(mDevHandle, 1, paramValue, ref size) == 0)
-                    fpcore.zkfp2.ByteArray2Int(paramValue, ref mfpWidth);
+                if (zkfp2.GetParameters(mDevHandle, 1, paramValue, ref size) == 0)
+                    zkfp2.ByteArray2Int(paramValue, ref mfpWidth);
                 size = 4;
-                if (fpcore.zkfp2.GetParameters(mDevHandle, 2, paramValue, ref size) == 0)
-                    fpcore.zkfp2.ByteArray2Int(paramValue, ref mfpHeight);
+                if (zkfp2.GetParameters(mDevHandle, 2, paramValue, ref size) == 0)
+                    zkfp2.ByteArray2Int(paramValue, ref mfpHeight);
                 if (mfpWidth == 0) mfpWidth = 256;
                 if (mfpHeight == 0) mfpHeight = 360;
                 FPBuffer = new byte[mfpWidth * mfpHeight];
@@ -106,9 +106,9 @@ namespace FingerprintConsole
                     }
 
                     cbcapTmp = CapTmp.Length;
-                    ret2 = fpcore.zkfp2.AcquireFingerprint(mDevHandle, FPBuffer, CapTmp, ref cbcapTmp);
+                    ret2 = zkfp2.AcquireFingerprint(mDevHandle, FPBuffer, CapTmp, ref cbcapTmp);
 
-                    if (ret2 == fpcore.zkfperrdef.ZKFP_ERR_OK)
+                    if (ret2 == zkfperrdef.ZKFP_ERR_OK)
                     {
                         string baseDir = AppDomain.CurrentDomain.BaseDirectory;
                         string outDir = IO.Path.Combine(baseDir, "fingerprints");
@@ -147,10 +147,10 @@ namespace FingerprintConsole
             {
                 if (mDevHandle != IntPtr.Zero)
                 {
-                    fpcore.zkfp2.CloseDevice(mDevHandle);
+                    zkfp2.CloseDevice(mDevHandle);
                     Console.WriteLine("Device closed.");
                 }
-                fpcore.zkfp2.Terminate();
+                zkfp2.Terminate();
                 Console.WriteLine("SDK terminated.");
                 Console.WriteLine("\nPress Enter to exit...");
                 Console.ReadLine();
