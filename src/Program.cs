@@ -83,10 +83,10 @@ namespace FingerprintConsole
 
                 byte[] paramValue = new byte[4];
                 int size = 4;
-                if (zkfp2.GetParameters(mDevHandle, 1, paramValue, ref size) == 0)
+                if (zkfp2.GetParameters(mDevHandle, 1, paramValue, ref size) == zkfperrdef.ZKFP_ERR_OK)
                     zkfp2.ByteArray2Int(paramValue, ref mfpWidth);
                 size = 4;
-                if (zkfp2.GetParameters(mDevHandle, 2, paramValue, ref size) == 0)
+                if (zkfp2.GetParameters(mDevHandle, 2, paramValue, ref size) == zkfperrdef.ZKFP_ERR_OK)
                     zkfp2.ByteArray2Int(paramValue, ref mfpHeight);
                 if (mfpWidth == 0) mfpWidth = 256;
                 if (mfpHeight == 0) mfpHeight = 360;
